@@ -1,0 +1,15 @@
+using AGXUnity;
+using UnityEngine;
+
+public class BucketParticlesDetector : AGXParticlesDetector
+{
+    private void Start()
+    {
+        Initialize();
+    }
+
+    public override void Initialize()
+    {
+
+    }
+}
