@@ -7,7 +7,6 @@ using agxTerrain;
 using AGXUnity;
 using AGXUnity.Model;
 using SimuZen.Services;
-using TMPro;
 using UnityEngine;
 using VehicleDynamics;
 using Zenject;

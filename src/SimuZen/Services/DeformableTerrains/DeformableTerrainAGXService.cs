@@ -371,7 +371,7 @@ namespace SimuZen.Services.DeformableTerrains
             if (_simulatorMode == SimulatorModes.Mode.Student)
             {
                 netService.RegisterServerMessageHandler(NetMessageType.INSTRUCTOR_VEHICLE_NETID, ReceiveNetIdVehicle);
-                netService.RegisterServerMessageHandler(NetMessageType.DEFORMABLEMESH_INITIALSTATUS, InitialStatusRequested);
+                netService.RegisterServerMessageHandler(NetMessageType.DEFORMABLEMESH_INITIALSTATUS_REQUEST, InitialStatusRequested);
             }
             else if (_simulatorMode == SimulatorModes.Mode.Instructor)
             {
@@ -391,7 +391,7 @@ namespace SimuZen.Services.DeformableTerrains
             if (_simulatorMode == SimulatorModes.Mode.Student)
             {
                 netService.UnRegisterServerMessageHandler(NetMessageType.INSTRUCTOR_VEHICLE_NETID);
-                netService.UnRegisterServerMessageHandler(NetMessageType.DEFORMABLEMESH_INITIALSTATUS);
+                netService.UnRegisterServerMessageHandler(NetMessageType.DEFORMABLEMESH_INITIALSTATUS_REQUEST);
                 TerrainManager.UnsubscribeFromTerrainUpdates(HandleOnTerrainModified, HandleOnTerrainReset);
             }
             else if (_simulatorMode == SimulatorModes.Mode.Instructor)

@@ -1,0 +1,4 @@
+namespace ProSim
+{
+    public abstract class ProductInstaller : Zenject.Installer { }
+}

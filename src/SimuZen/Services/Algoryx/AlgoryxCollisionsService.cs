@@ -1,0 +1,4 @@
+namespace SimuZen.Services.Algoryx
+{
+    public class AlgoryxCollisionsService { }
+}

@@ -1,0 +1,4 @@
+namespace SimuZen.Services.Algoryx.Plugins
+{
+    public class CargoCollisionPlugin { }
+}

@@ -1,0 +1,4 @@
+namespace SimuZen.Services.Orchestrator.Plugins.AlgorixPlugin
+{
+    public class AlgoryxSimulationPlugin { }
+}
