@@ -24,7 +24,7 @@ Console.WriteLine($"sand shown {student.Vehicle.GetComponentInChildren<ShovelDes
 
 Console.WriteLine($"\n== Instructor start: PI bucket manager's terrain {instructor.RemoteVehicle.GetComponent<BucketManager>().Terrain}, " +
                   $"instructor vehicle net id {instructor.Vehicle.GetComponent<UnityEngine.Networking.NetworkIdentity>().netId}, " +
-                  $"wired on the student to {instructor.Vehicle.GetComponent<ShovelManager>().Terrain?.gameObject.scene}");
+                  $"handed by the student the terrain of scene {instructor.Vehicle.GetComponent<ShovelManager>().Terrain?.gameObject.scene}");
 
 Scenes.Dig(terrain, 6, 1.0);
 Engine.RunFrame();

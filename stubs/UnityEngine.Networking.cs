@@ -24,8 +24,6 @@ namespace UnityEngine.Networking
     /// <summary>One end of a connection: what is sent on it reaches the handlers of the other end.</summary>
     public class NetworkConnection
     {
-        private static int nextId;
-        public int connectionId = ++nextId;
         internal NetworkConnection peer;
         internal Dictionary<short, NetworkMessageDelegate> handlers;
         internal Scene scene;

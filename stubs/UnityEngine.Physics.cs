@@ -58,8 +58,6 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public Collider collider;
-        public Vector3 point;
-        public float distance;
     }
 
     public struct LayerMask
@@ -95,7 +93,7 @@ namespace UnityEngine
                 var surface = corner.y + data.GetHeights((int)Math.Round(u / scale.x), (int)Math.Round(v / scale.z), 1, 1)[0, 0] * scale.y;
                 var distance = origin.y - surface;
                 if (distance < 0 || distance > maxDistance) continue;
-                hit = new RaycastHit { collider = collider, point = new Vector3(origin.x, surface, origin.z), distance = distance };
+                hit = new RaycastHit { collider = collider };
                 return true;
             }
             return false;

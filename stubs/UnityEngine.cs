@@ -202,7 +202,7 @@ namespace UnityEngine
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
     }
 
-    public enum LogType { Error, Warning, Log }
+    public enum LogType { Error, Log }
 
     public static class Application
     {
@@ -218,7 +218,6 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) => Application.Log(message, LogType.Log);
-        public static void LogWarning(object message) => Application.Log(message, LogType.Warning);
         public static void LogError(object message) => Application.Log(message, LogType.Error);
     }
 

@@ -69,9 +69,6 @@ namespace Zenject
 
         public Binder BindInterfacesTo<T>() => Add(new Binder(this, typeof(T)) { contracts = typeof(T).GetInterfaces().ToList() });
 
-        public Binder BindInterfacesAndSelfTo<T>() =>
-            Add(new Binder(this, typeof(T)) { contracts = typeof(T).GetInterfaces().Append(typeof(T)).ToList() });
-
         public Binder BindIFactory<P1, P2, T>() => Bind<IFactory<P1, P2, T>>();
 
         private Binder Add(Binder binder)
