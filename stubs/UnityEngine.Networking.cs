@@ -33,11 +33,8 @@ namespace UnityEngine.Networking
             var receiver = peer;
             Engine.pendingDeliveries.Add(() =>
             {
-                if (!receiver.handlers.TryGetValue(msgType, out var handler)) return;
-                var active = SceneManager.GetActiveScene();
-                SceneManager.SetActiveScene(receiver.scene);
-                try { handler(new NetworkMessage { msgType = msgType, conn = receiver, message = msg }); }
-                finally { SceneManager.SetActiveScene(active); }
+                if (receiver.handlers.TryGetValue(msgType, out var handler))
+                    Engine.InScene(receiver.scene, () => handler(new NetworkMessage { msgType = msgType, conn = receiver, message = msg }));
             });
             return true;
         }

@@ -148,10 +148,19 @@ namespace UnityEngine
                 messages[key] = method;
             }
             if (method == null) return;
+            InScene(c.gameObject.scene, () =>
+            {
+                try { method.Invoke(c, null); }
+                catch (TargetInvocationException e) { throw e.InnerException; }
+            });
+        }
+
+        /// <summary>Runs an engine call with that scene active, as Unity does for a behaviour's message.</summary>
+        internal static void InScene(Scene scene, Action action)
+        {
             var active = SceneManager.GetActiveScene();
-            SceneManager.SetActiveScene(c.gameObject.scene);
-            try { method.Invoke(c, null); }
-            catch (TargetInvocationException e) { throw e.InnerException; }
+            SceneManager.SetActiveScene(scene);
+            try { action(); }
             finally { SceneManager.SetActiveScene(active); }
         }
 
