@@ -205,6 +205,7 @@ public class DeformableTerrainManager : MonoBehaviour
             modifiedHeight[0, 0] = height;
             terrain.terrainData.SetHeightsDelayLOD(resolution - vertexX - 1, resolution - vertexZ - 1, modifiedHeight);
         }
+        terrain.terrainData.SyncHeightmap();
     }
 
     public static byte[] CompressModifiedVertices(List<(int vertexX, int vertexZ, float height)> modifiedVertices)

@@ -8,13 +8,13 @@ namespace UnityEngine
 {
     public class TerrainData : Object
     {
-        private float[,] heights = new float[1, 1];
+        private float[,] heights = new float[1, 1], collisionHeights; // the collider's, while a delayed change waits
         public Vector3 size = new Vector3(1, 1, 1);
 
         public int heightmapResolution
         {
             get => heights.GetLength(0);
-            set => heights = new float[value, value];
+            set => (heights, collisionHeights) = (new float[value, value], null);
         }
 
         public Vector3 heightmapScale =>
@@ -35,9 +35,20 @@ namespace UnityEngine
             for (var y = 0; y < block.GetLength(0); y++)
                 for (var x = 0; x < block.GetLength(1); x++)
                     heights[yBase + y, xBase + x] = block[y, x];
+            SyncHeightmap();
         }
 
-        public void SetHeightsDelayLOD(int xBase, int yBase, float[,] block) => SetHeights(xBase, yBase, block);
+        /// <summary>Sets the heights; the collider keeps the old ones until SyncHeightmap.</summary>
+        public void SetHeightsDelayLOD(int xBase, int yBase, float[,] block)
+        {
+            var synced = collisionHeights ?? (float[,])heights.Clone();
+            SetHeights(xBase, yBase, block);
+            collisionHeights = synced;
+        }
+
+        public void SyncHeightmap() => collisionHeights = null;
+
+        internal float CollisionHeight(int x, int y) => (collisionHeights ?? heights)[y, x];
     }
 
     public class Terrain : Behaviour
@@ -90,7 +101,7 @@ namespace UnityEngine
                 float u = origin.x - corner.x, v = origin.z - corner.z;
                 if (u < 0 || v < 0 || u > data.size.x || v > data.size.z) continue;
                 var scale = data.heightmapScale;
-                var surface = corner.y + data.GetHeights((int)Math.Round(u / scale.x), (int)Math.Round(v / scale.z), 1, 1)[0, 0] * scale.y;
+                var surface = corner.y + data.CollisionHeight((int)Math.Round(u / scale.x), (int)Math.Round(v / scale.z)) * scale.y;
                 var distance = origin.y - surface;
                 if (distance < 0 || distance > maxDistance) continue;
                 hit = new RaycastHit { collider = collider };

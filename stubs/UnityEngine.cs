@@ -113,10 +113,10 @@ namespace UnityEngine
 
         public static void print(object message) => Debug.Log(message);
 
+        /// <summary>Runs the routine to its first yield; Engine.RunFrame resumes it when its wait is over.</summary>
         public Coroutine StartCoroutine(IEnumerator routine)
         {
-            while (routine.MoveNext())
-                if (routine.Current is IEnumerator inner) StartCoroutine(inner);
+            Engine.Resume(routine);
             return new Coroutine();
         }
     }
@@ -125,7 +125,8 @@ namespace UnityEngine
 
     public class WaitForSeconds
     {
-        public WaitForSeconds(float seconds) { }
+        internal readonly float seconds;
+        public WaitForSeconds(float seconds) => this.seconds = seconds;
     }
 
     [AttributeUsage(AttributeTargets.Field)]
@@ -136,6 +137,9 @@ namespace UnityEngine
         private static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
         internal static readonly List<Action> pendingDeliveries = new List<Action>();
         internal static event Action Resetting;
+        private static readonly List<(IEnumerator routine, int wakeFrame)> waiting = new List<(IEnumerator, int)>();
+        private static int frame;
+        private const float FrameTime = 0.02f;
 
         /// <summary>Unity's message call: the most derived class's method of that name, private ones included.</summary>
         internal static void Send(Component c, string message)
@@ -164,9 +168,18 @@ namespace UnityEngine
             finally { SceneManager.SetActiveScene(active); }
         }
 
-        /// <summary>Runs one frame: Start where not yet run, FixedUpdate, Update, then the network messages that wait.</summary>
+        /// <summary>Steps a coroutine to its next yield: null waits one frame, WaitForSeconds its time in frames of FrameTime.</summary>
+        internal static void Resume(IEnumerator routine)
+        {
+            if (routine.MoveNext())
+                waiting.Add((routine, frame + Math.Max(1, (int)Math.Ceiling(((routine.Current as WaitForSeconds)?.seconds ?? 0) / FrameTime - 0.001))));
+        }
+
+        /// <summary>Runs one frame: Start where not yet run, FixedUpdate, Update, the coroutines whose wait is over,
+        /// then the network messages that wait.</summary>
         public static void RunFrame()
         {
+            frame++;
             Input.BeginFrame();
             var behaviours = SceneManager.scenes.SelectMany(s => s.objects.ToList()).Where(g => g.activeInHierarchy)
                 .SelectMany(g => g.components.OfType<MonoBehaviour>()).ToList();
@@ -177,6 +190,9 @@ namespace UnityEngine
             }
             foreach (var b in behaviours.Where(b => b)) Send(b, "FixedUpdate");
             foreach (var b in behaviours.Where(b => b)) Send(b, "Update");
+            var due = waiting.Where(w => w.wakeFrame <= frame).ToList();
+            waiting.RemoveAll(due.Contains);
+            due.ForEach(w => Resume(w.routine));
             var deliveries = pendingDeliveries.ToList();
             pendingDeliveries.Clear();
             deliveries.ForEach(d => d());
@@ -190,6 +206,7 @@ namespace UnityEngine
             SceneManager.scenes.Clear();
             SceneManager.SetActiveScene(SceneManager.CreateScene("Default"));
             pendingDeliveries.Clear();
+            waiting.Clear();
             Resetting?.Invoke();
         }
     }

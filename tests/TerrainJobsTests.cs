@@ -114,6 +114,12 @@ public class TerrainJobsTests : IDisposable
 
         DigAndStep(student, 6);
         Assert.Equal(28, instructor.WorldHeight(12, 12));
+        // A dig while that step's send waits follows after the interval, and the instructor's collider takes it.
+        DigAndStep(student, 6);
+        for (var i = 0; i < 5; i++) Engine.RunFrame();
+        Assert.Equal(27, instructor.WorldHeight(12, 12));
+        SceneManager.SetActiveScene(instructor.Scene);
+        Assert.True(Physics.Raycast(new Vector3(20, 27.5f, 20), new Vector3(0, -1, 0), out _, 1, LayerMask.GetMask("P_Ground")));
 
         student.Vehicle.transform.position = new Vector3(100, 30.5f, 100);
         student.Service.ResetDeformableTerrainHeights(1);

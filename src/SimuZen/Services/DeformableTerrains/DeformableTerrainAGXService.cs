@@ -360,7 +360,7 @@ namespace SimuZen.Services.DeformableTerrains
 
         [SerializeField] private float sendInterval = 0.1f; // 10 Hz
         [SerializeField] private int verticesMaxByteSize = 8000; // TCP max size 10 Kb
-        private Dictionary<(int terrainId, int index), float> pendingVertices = new Dictionary<(int, int), float>();
+        private Dictionary<(int terrainId, int i, int j), float> pendingVertices = new Dictionary<(int, int, int), float>();
         
 
         private void InitNet()
@@ -462,7 +462,7 @@ namespace SimuZen.Services.DeformableTerrains
         {
             foreach (var v in modifiedVertices)
             {
-                var key = (v.i, v.j);
+                var key = (terrainId, v.i, v.j);
                 pendingVertices[key] = v.height; // Sobrescribe si ya había
             }
 
@@ -474,22 +474,27 @@ namespace SimuZen.Services.DeformableTerrains
         {
             isSending = true;
 
-            var updates = pendingVertices
-                .Select(kv => (i: kv.Key.terrainId, j: kv.Key.index, height: kv.Value))
-                .ToList();
-
-            pendingVertices.Clear();
-
-            byte[] compressedVertices = DeformableTerrainManager.CompressModifiedVertices(updates);
-            if (compressedVertices.Length <= verticesMaxByteSize)
+            // Vertices that arrive while waiting are sent after it, each terrain's under its own id.
+            while (pendingVertices.Count > 0)
             {
-                SendAGXTerrainStatusMessage(terrainId, compressedVertices);
-                yield return new WaitForSeconds(sendInterval);
-            }
-            else
-            {
-                Debug.LogError($"Compressed vertices length over {verticesMaxByteSize} bytes. Not sending to avoid net error.");
-                yield return null;
+                terrainId = pendingVertices.Keys.First().terrainId;
+                var updates = pendingVertices.Where(kv => kv.Key.terrainId == terrainId)
+                    .Select(kv => (i: kv.Key.i, j: kv.Key.j, height: kv.Value))
+                    .ToList();
+
+                updates.ForEach(v => pendingVertices.Remove((terrainId, v.i, v.j)));
+
+                byte[] compressedVertices = DeformableTerrainManager.CompressModifiedVertices(updates);
+                if (compressedVertices.Length <= verticesMaxByteSize)
+                {
+                    SendAGXTerrainStatusMessage(terrainId, compressedVertices);
+                    yield return new WaitForSeconds(sendInterval);
+                }
+                else
+                {
+                    Debug.LogError($"Compressed vertices length over {verticesMaxByteSize} bytes. Not sending to avoid net error.");
+                    yield return null;
+                }
             }
 
             isSending = false;
