@@ -20,7 +20,7 @@ public class SimuMineProductInstaller : ProductInstaller
         {
             InstallPlugins();
             InstallAlgoryxService();
-            InstallDymanicObjectsService();
+            InstallDynamicObjectsService();
             InstallNetworkAGXPhysicsManager();
 
             Container.BindIFactory<int, Action<SimuZen.Vehicles.IUserVehicle>, SimuZen.Vehicles.IUserVehicle>()
@@ -55,7 +55,7 @@ public class SimuMineProductInstaller : ProductInstaller
         Container.BindInterfacesTo<CargoCollisionPlugin>().AsSingle();
     }
 
-    private void InstallDymanicObjectsService()
+    private void InstallDynamicObjectsService()
     {
         Container.BindInterfacesTo<Simuzen.DynamicObject.Services.SceneObjectsService>().AsSingle();
 

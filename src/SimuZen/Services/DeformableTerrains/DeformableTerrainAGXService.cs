@@ -38,7 +38,7 @@ namespace SimuZen.Services.DeformableTerrains
 
         private List<AGXUnity.Model.DeformableTerrain> _deformableTerrains;
         private List<HeightField> _heightFields;
-        private List<UnloadZoneChecker> _unloadZoneChecker;
+        private List<UnloadZoneChecker> _unloadZoneCheckers;
         private ShovelDescriptor _shovelDescriptor;
 
         [Inject] private DiContainer diContainer;
@@ -86,19 +86,19 @@ namespace SimuZen.Services.DeformableTerrains
 
             _deformableTerrains = new List<AGXUnity.Model.DeformableTerrain>(FindObjectsOfType<AGXUnity.Model.DeformableTerrain>());
             _heightFields = new List<HeightField>(FindObjectsOfType<HeightField>());
-            _unloadZoneChecker = new List<UnloadZoneChecker>(FindObjectsOfType<UnloadZoneChecker>());
+            _unloadZoneCheckers = new List<UnloadZoneChecker>(FindObjectsOfType<UnloadZoneChecker>());
 
-            var tempSize = float.Parse(_configuration.GetValue("Configuration_ParticleSize"));
-            SetDeformableTerrainProperties(tempSize);
+            var particleSize = float.Parse(_configuration.GetValue("Configuration_ParticleSize"));
+            SetDeformableTerrainProperties(particleSize);
 
             if (_simulatorMode == SimulatorModes.Mode.Student)
             {
                 _shovelDescriptor = _vehicleService.MainVehicle.GetComponentInVehicle<ShovelDescriptor>();
                 userLoadManager = _vehicleService.MainVehicle.GetComponentInVehicle<ILoadManager>();
                 var initLoadPercentage = _vehicleConfigurationService.MotorVehicleParsedSettings.loadPercentage;
-                foreach (var shovels in _shovelDescriptor.shovels) 
+                foreach (var shovel in _shovelDescriptor.shovels) 
                 {
-                    shovels.SandAmountGO.SetActive(false);
+                    shovel.SandAmountGO.SetActive(false);
                 }
 
                 AddShovelReferencesToDeformableTerrains();
@@ -180,11 +180,11 @@ namespace SimuZen.Services.DeformableTerrains
             
             // Instructor Side
             var piBucketManager = piVehicle.GraphicVehicle.GetComponentInChildren<BucketManager>();
-            var piShovleManager = piVehicle.GraphicVehicle.GetComponentInChildren<ShovelManager>();
+            var piShovelManager = piVehicle.GraphicVehicle.GetComponentInChildren<ShovelManager>();
             var piAgxParticlesDetector = piVehicle.GraphicVehicle.GetComponentInChildren<AGXParticlesDetector>();
 
             piBucketManager?.InitializedByService(_deformableTerrains[0], _simulatorMode, initLoadPercentage, false, false);
-            piShovleManager?.InitializedByService(_shovelDescriptor.shovels[0], _deformableTerrains[0], true, _simulatorMode);
+            piShovelManager?.InitializedByService(_shovelDescriptor.shovels[0], _deformableTerrains[0], true, _simulatorMode);
             if (!ReferenceEquals(piAgxParticlesDetector, null))
                 piAgxParticlesDetector.SetDeformableTerrain(_deformableTerrains[0]);
             
@@ -227,10 +227,10 @@ namespace SimuZen.Services.DeformableTerrains
             {
                 foreach (var dterrain in _deformableTerrains)
                 {
-                    foreach (ShovelParameters shovels in _shovelDescriptor.shovels)
+                    foreach (ShovelParameters shovel in _shovelDescriptor.shovels)
                     {
-                        dterrain.Add(shovels.deformableTerrainShovel);
-                        print($"ShovelManagerInitializer: Shovel added {shovels.deformableTerrainShovel}" );
+                        dterrain.Add(shovel.deformableTerrainShovel);
+                        print($"ShovelManagerInitializer: Shovel added {shovel.deformableTerrainShovel}" );
                     }
                 }
             }
@@ -243,7 +243,7 @@ namespace SimuZen.Services.DeformableTerrains
 
         private void SetMaterialTrenchProperties(AGXUnity.Model.DeformableTerrain dterrain)
         {
-            dterrain.Native.getTerrainMaterial().getBulkProperties().setDeltaReposeAngle(Convert.ToDouble(Mathf.PI / 12f));
+            dterrain.Native.getTerrainMaterial().getBulkProperties().setDeltaReposeAngle(Mathf.PI / 12f);
             dterrain.Native.setCompaction(1.05);
         }
 
@@ -339,7 +339,7 @@ namespace SimuZen.Services.DeformableTerrains
 
         public List<UnloadZoneChecker> GetUnloadZoneCheckers()
         {
-            return _unloadZoneChecker;
+            return _unloadZoneCheckers;
         }
 
         public void ResetDeformableTerrainHeights(int terrainId)
