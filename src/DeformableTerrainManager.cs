@@ -197,11 +197,8 @@ public class DeformableTerrainManager : MonoBehaviour
         int resolution = terrain.terrainData.heightmapResolution;
         float[,] modifiedHeight = new float[1, 1];
 
-        foreach (var modifiedVertex in modifiedVertices)
+        foreach (var (vertexX, vertexZ, height) in modifiedVertices)
         {
-            int vertexX = modifiedVertex.vertexX;
-            int vertexZ = modifiedVertex.vertexZ;
-            float height = modifiedVertex.height;
             modifiedHeight[0, 0] = height;
             terrain.terrainData.SetHeightsDelayLOD(resolution - vertexX - 1, resolution - vertexZ - 1, modifiedHeight);
         }
@@ -302,10 +299,8 @@ public class DeformableTerrainManager : MonoBehaviour
             foreach (var corner in GetBoxColliderBaseCorners(boxCollider))
             {
                 var probe = corner + Vector3.up * resetRaycastHeight;
-                var rayDirection = Vector3.down;
-                var rayMaxDistance = resetRaycastMaxDistance;
 
-                if (Physics.Raycast(probe, rayDirection, out var hit, rayMaxDistance, terrainMask) &&
+                if (Physics.Raycast(probe, Vector3.down, out var hit, resetRaycastMaxDistance, terrainMask) &&
                     hit.collider == collider)
                 {
                     return true;

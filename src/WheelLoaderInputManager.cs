@@ -214,7 +214,7 @@ public class WheelLoaderInputManager : MonoBehaviour
         }
         catch (Exception exception)
         {
-            print(string.Concat("WheelLoaderInputManager destroyed ", exception));
+            print("WheelLoaderInputManager destroyed " + exception);
         }
     }
 }
