@@ -119,7 +119,7 @@ public class DeformableTerrainTests : IDisposable
         for (var i = 0; i < 5; i++) Engine.RunFrame();
         Assert.Equal(27, instructor.WorldHeight(12, 12));
         SceneManager.SetActiveScene(instructor.Scene);
-        Assert.True(Physics.Raycast(new Vector3(20, 27.5f, 20), new Vector3(0, -1, 0), out _, 1, LayerMask.GetMask("P_Ground")));
+        Assert.True(Physics.Raycast(new Vector3(20, 27.5f, 20), Vector3.down, out _, 1, LayerMask.GetMask("P_Ground")));
 
         student.Vehicle.transform.position = new Vector3(100, 30.5f, 100);
         student.Service.ResetDeformableTerrainHeights(1);
